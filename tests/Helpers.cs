@@ -8,7 +8,7 @@ using System.Windows.Forms;
 using Xunit;
 
 // The forms and the shared temp folders are driven one test at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: CollectionBehavior(DisableTestParallelization = true, MaxParallelThreads = 1)]
 
 namespace TORMETRO.Tests;
 

@@ -33,9 +33,10 @@ public class ToolForm : Form
             Font = new Font(Font.FontFamily, 12, FontStyle.Bold),
             Bounds = new Rectangle(12, 12, 436, 26),
         });
-        // A LinkLabel links its whole text by default; callers set the link they want.
-        Body = new LinkLabel { Text = body, Bounds = new Rectangle(12, 44, 436, 64) };
-        Body.LinkArea = new LinkArea(0, 0);
+        // A LinkLabel links its whole text by default; callers set the link they want. Mono's
+        // LinkLabel fails on mouse moves until it has held some text, so it starts with a space.
+        Body = new LinkLabel { Text = " ", LinkArea = new LinkArea(0, 0), Bounds = new Rectangle(12, 44, 436, 64) };
+        Body.Text = body;
         Controls.Add(Body);
         int y = 112;
         if (detail != null)

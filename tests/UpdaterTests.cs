@@ -83,7 +83,7 @@ public sealed class UpdaterTests : IDisposable
     {
         Offer("1.1");
         using UpdateSession session = Session();
-        UpdateInfo update = (session.CheckAsync().GetAwaiter().GetResult())!;
+        UpdateInfo update = session.CheckAsync().GetAwaiter().GetResult()!;
         Assert.Empty(_processes.Games);
 
         session.StageAsync(update, new Progress<int>(), CancellationToken.None).GetAwaiter().GetResult();
@@ -164,7 +164,7 @@ public sealed class UpdaterTests : IDisposable
         using UpdateSession session = Session();
         new PendingInstall { Update = new UpdateInfo { version = "2.0" }, GameName = "Game" }
             .Write(session.StateFolder);
-        UpdateInfo update = (session.CheckAsync().GetAwaiter().GetResult())!;
+        UpdateInfo update = session.CheckAsync().GetAwaiter().GetResult()!;
         Assert.Equal("2.0", update.version);
         Assert.Empty(_processes.Games);
         using UpdateForm form = new(session, update, null!);

@@ -47,6 +47,7 @@ namespace TORMETRO.Updater
       // ignored only when a pending install exists, because the files may then be half-installed.
       if(Lock!=null&&pending?.IsRunning()!=true)
         try{Game=GameInfo.Load(folder);}catch(Exception)when(pending!=null){}
+        catch(Exception){Lock.Dispose();throw;}
     }
 
     public void Dispose()=>Lock?.Dispose();
@@ -166,7 +167,7 @@ namespace TORMETRO.Updater
           // The parent handle is opened before signalling, so the process can still be found and
           // waited on after it exits.
           IntPtr access=parent.Handle;ready.Set();handshake=true;
-          if(!parent.WaitForExit(30000)) return 1;
+          if(!parent.WaitForExit(30000)) throw new TimeoutException();
           if(!InstallFiles.Available(handoff.InstallDirectory))
             processes.ShowStatus(handoff.GameName,
               "Close the game and its crash report window, then try the update again.");
@@ -192,7 +193,7 @@ namespace TORMETRO.Updater
             if(installed) PendingInstall.Clear(handoff.StateFolder);
             else if(!started&&previous==null)PendingInstall.Clear(handoff.StateFolder);
             else{pending.ProcessId=0;pending.Starting=false;pending.Write(handoff.StateFolder);}
-            if(result!=0&&result!=3010&&result!=1641&&result!=1223)
+            if(!installed&&result!=1223)
               processes.ShowStatus(handoff.GameName,
                 "Cannot install the update. Run the updater again to repair the game.");
           }

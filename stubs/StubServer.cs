@@ -47,6 +47,8 @@ public static class StubServer
     private static void Handle(HttpListenerContext context, string folder)
     {
         using HttpListenerResponse response = context.Response;
+        // One connection per request: under Mono, a reused keep-alive connection now and then fails.
+        response.KeepAlive = false;
         if (context.Request.HttpMethod == "POST")
         {
             using FileStream file = File.Create(Path.Combine(folder, $"{DateTime.UtcNow:yyyyMMddHHmmssfff}-{Guid.NewGuid():N}.post"));

@@ -45,7 +45,7 @@ public sealed class CrashReporterTests
     }
 
     [Fact]
-    public void DialogShowsTheCrashAndLinksThePrivacyPolicyOnlyWhenSet()
+    public void DialogShowsTheCrashAndLinksThePrivacyPolicyOnlyWhenSet() => Helpers.OnFormsThread(() =>
     {
         using ReportForm form = Start("http://127.0.0.1:1/", "https://example.com/privacy");
         Assert.Equal("Game", form.Text);
@@ -56,10 +56,10 @@ public sealed class CrashReporterTests
 
         using ReportForm plain = Start("http://127.0.0.1:1/");
         Assert.Empty(plain.Body.Links);
-    }
+    });
 
     [Fact]
-    public void SendStoresTheReportAndDontSendSendsNothing()
+    public void SendStoresTheReportAndDontSendSendsNothing() => Helpers.OnFormsThread(() =>
     {
         string received = Path.Combine(_folder, "received");
         int port = Helpers.FreePort();
@@ -78,10 +78,10 @@ public sealed class CrashReporterTests
         Assert.Contains("Access violation", report);
         Assert.Contains("log line", report);
         Assert.Contains("\"processors\":" + Environment.ProcessorCount, report);
-    }
+    });
 
     [Fact]
-    public void FailedSendSaysSoAndOffersClose()
+    public void FailedSendSaysSoAndOffersClose() => Helpers.OnFormsThread(() =>
     {
         ReportForm form = Start($"http://127.0.0.1:{Helpers.FreePort()}/");
         form.Primary.PerformClick();
@@ -90,7 +90,7 @@ public sealed class CrashReporterTests
         Assert.False(form.Progress.Visible);
         form.Secondary.PerformClick();
         Assert.True(form.IsDisposed);
-    }
+    });
 
     [Fact]
     public void CrashResultCapsTheErrorAndReadsNoTextAsNull()

@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -14,6 +16,31 @@ namespace TORMETRO.Tests;
 
 internal static class Helpers
 {
+    private static readonly BlockingCollection<Action> FormsWork = new();
+
+    static Helpers() => new Thread(() =>
+    {
+        foreach (Action work in FormsWork.GetConsumingEnumerable()) work();
+    }) { IsBackground = true }.Start();
+
+    /// <summary>
+    /// Runs a test that makes forms on the one thread that makes them all: Mono posts each form's
+    /// awaited work to the thread that made the first control, and xunit may change threads.
+    /// </summary>
+    public static void OnFormsThread(Action test)
+    {
+        Exception? error = null;
+        using ManualResetEventSlim done = new();
+        FormsWork.Add(() =>
+        {
+            try { test(); }
+            catch (Exception e) { error = e; }
+            done.Set();
+        });
+        done.Wait();
+        if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+    }
+
     public static string NewFolder()
     {
         string folder = Path.Combine(Path.GetTempPath(), "tormetro-tests", Guid.NewGuid().ToString("N"));

@@ -167,8 +167,11 @@ public sealed class UpdaterTests : IDisposable
         UpdateInfo update = session.CheckAsync().GetAwaiter().GetResult()!;
         Assert.Equal("2.0", update.version);
         Assert.Empty(_processes.Games);
-        using UpdateForm form = new(session, update, null!);
-        Assert.Equal("The update did not finish. Install the update to repair the game.", form.Body.Text);
+        Helpers.OnFormsThread(() =>
+        {
+            using UpdateForm form = new(session, update, null!);
+            Assert.Equal("The update did not finish. Install the update to repair the game.", form.Body.Text);
+        });
     }
 
     [Fact]

@@ -1,6 +1,3 @@
-using System.Security.Principal;
-using TORMETRO.Tools;
-
 namespace TORMETRO.CrashReporter;
 
 /// <summary>

@@ -46,7 +46,7 @@ public sealed class ReportForm : ToolForm
     /// Caps the shown error at 2048 characters; null stays null.
     /// </summary>
     private static string? LimitError(string? text) =>
-        text == null ? null : text.Substring(0, Math.Min(text.Length, 2048));
+        text == null ? null : text.Substring(0, Math.Min(text.Length, (int)CrashLayout.ErrorLimit));
 
     private void OpenPrivacyPolicy(object? sender, LinkLabelLinkClickedEventArgs e)
     {
